@@ -50,6 +50,7 @@ CREATE TABLE [Relations] (
     [TargetSynsetId] INT NOT NULL,
     [TypeId] TINYINT NOT NULL
 );
+CREATE INDEX [IX_Relations_SourceSynsetId_TargetSynsetId] ON [Relations] ([SourceSynsetId], [TargetSynsetId]);
 
 CREATE TABLE [Exceptions] (
     [ExceptionId] INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
