@@ -171,7 +171,7 @@ namespace WordNet.SQLConverter
         /// </summary>
         /// <param name="name">Name to be quoted.</param>
         /// <returns>Bracket-quoted name.</returns>
-        private static string QuoteIdentifier(string name)
+        internal static string QuoteIdentifier(string name)
         {
             // Closing brackets are doubled so the name cannot end the identifier early. For
             // example, "a]b" becomes "[a]]b]", and null becomes "[]".
