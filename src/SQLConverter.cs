@@ -658,10 +658,10 @@ private void RebuildIndexes()
                                             continue;
                                         }
 
-                                        // The target synset id is built with the same "POS digit +
+                                        // The target synset id is built with the same "file digit +
                                         // offset" rule as synsetId, so it can match rows inserted
-                                        // into Synsets.
-                                        POSId = GetPOSId(dataStrings[i + 2]) + dataStrings[i + 1];
+                                        // into Synsets. Satellites are in the adjective file.
+                                        POSId = (dataStrings[i + 2] == "s" ? adjFileIndex + 1 : GetPOSId(dataStrings[i + 2])) + dataStrings[i + 1];
 
                                         // if both word indexes are 0, this is a relation between synsets, not words
                                         if (sourceWordIndex == 0 && targetWordIndex == 0)
