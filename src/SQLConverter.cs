@@ -1134,6 +1134,7 @@ private void RebuildIndexes()
                             logger.Error("Failed to parse line: " + line + ", Error: " + ex.Message);
                         }
                     }
+                    reader.Close();
                 }
                 catch (Exception ex)
                 {
@@ -1314,11 +1315,13 @@ private void RebuildIndexes()
                         logger.Error("Failed to parse line: " + line + " Error: " + ex.Message);
                     }
                 }
-
+                reader.Close();
             }
             catch (Exception ex)
             {
                 logger.Error("Failed to parse sentidx.vrb. Error: " + ex.Message);
+                if(reader!=null)
+                    reader.Close();
                 return false;
             }
 
