@@ -234,7 +234,7 @@ private void RebuildIndexes()
         public bool ParseIndexes()
         {
             string line = string.Empty;
-            // Each index line queues one Words row. Rows are flushed by EndBulkExec at line 276.
+            // Each index line queues one Words row. Rows are flushed by EndBulkExec after the loop.
             if (!dbAccessor.BeginBulkExecTrans("INSERT INTO Words([Lemma],[WordCount]) VALUES(@Lemma,@WordCount);", IsolationLevel.ReadCommitted, true))
                 return false;
 
@@ -573,8 +573,8 @@ private void RebuildIndexes()
                 if (k == verbFileIndex)
                 {
                     // NewFrame finds the sentence by its frame number with IsFrame = 1, and the
-                    // sense by word and synset. It is cached only for the verb file and deleted at
-                    // line 811.
+                    // sense by word and synset. It is cached only for the verb file and deleted after
+                    // it.
                     dbAccessor.CacheCommand("NewFrame", @"INSERT INTO SenseSentenceAssociations(SentenceId, SenseId)
                           SELECT (SELECT SentenceId FROM Sentences WHERE WordNetId=@WordNetId AND IsFrame=1),
                           (SELECT SenseId FROM Senses WHERE WordId=@WordId AND SynsetId=@SynsetId)", SqlCommandType.NonQuery);
@@ -1099,7 +1099,7 @@ private void RebuildIndexes()
                                 {
                                     // foundIds stays aligned with variations and holds an empty
                                     // string for each form that has no WordId. Repeated lines
-                                    // replay it at line 1046 without new lookups.
+                                    // replay it below without new lookups.
                                     foundIds.Clear();
                                     for (int j = 0; j < variations.Length; j++)
                                     {
