@@ -420,7 +420,7 @@ private void RebuildIndexes()
             dbAccessor.CacheCommand("WIdFmSenses", @"SELECT [WordId] FROM [Senses] WHERE [SynsetId]=@SynsetId AND [Index]=@Index", SqlCommandType.Scalar);
 
 			string[] dataStrings;
-            string synsetId, POSId, index;
+            string synsetId, targetSynsetId, index;
             int count;
             int k = 0;
             for (; k < files.Length; k++)
@@ -661,12 +661,12 @@ private void RebuildIndexes()
                                         // The target synset id is built with the same "file digit +
                                         // offset" rule as synsetId, so it can match rows inserted
                                         // into Synsets. Satellites are in the adjective file.
-                                        POSId = (dataStrings[i + 2] == "s" ? adjFileIndex + 1 : GetPOSId(dataStrings[i + 2])) + dataStrings[i + 1];
+                                        targetSynsetId = (dataStrings[i + 2] == "s" ? adjFileIndex + 1 : GetPOSId(dataStrings[i + 2])) + dataStrings[i + 1];
 
                                         // if both word indexes are 0, this is a relation between synsets, not words
                                         if (sourceWordIndex == 0 && targetWordIndex == 0)
                                         {
-                                            dbAccessor.EnqueForBulkExec(System.DBNull.Value, synsetId, System.DBNull.Value, POSId
+                                            dbAccessor.EnqueForBulkExec(System.DBNull.Value, synsetId, System.DBNull.Value, targetSynsetId
                                                 , relationTypeId);
                                         }
                                         else
@@ -701,20 +701,20 @@ private void RebuildIndexes()
                                             // can miss when the target lemma's sense was not
                                             // inserted, and the code then falls back to reading
                                             // the data file.
-                                            dbAccessor.ExecuteCachedCommand("WIdFmSenses", ref objectId, POSId, targetWordIndex);
+                                            dbAccessor.ExecuteCachedCommand("WIdFmSenses", ref objectId, targetSynsetId, targetWordIndex);
                                             if(objectId != null)
                                                 targetWordId = objectId.ToString();
                                             else
                                             {
-                                                logger.Warn("WNError: Failed to get WordId for SynsetId={0} and Index={1}", POSId, targetWordIndex);
-                                                long targetSynsetId;
-                                                if (long.TryParse(dataStrings[i + 1], out targetSynsetId))
+                                                logger.Warn("WNError: Failed to get WordId for SynsetId={0} and Index={1}", targetSynsetId, targetWordIndex);
+                                                long targetOffset;
+                                                if (long.TryParse(dataStrings[i + 1], out targetOffset))
                                                 {
                                                     // The fallback takes a zero-based POS index, so
                                                     // GetPOSId - 1 is passed. An unknown POS gives -1,
                                                     // and the lookup then fails inside the fallback's
                                                     // try block.
-                                                    targetWordId = GetDuplicateWordId(GetPOSId(dataStrings[i + 2]) - 1, targetSynsetId, targetWordIndex);
+                                                    targetWordId = GetDuplicateWordId(GetPOSId(dataStrings[i + 2]) - 1, targetOffset, targetWordIndex);
                                                     if (targetWordId.Length == 0)
                                                     {
                                                         continue;
@@ -732,7 +732,7 @@ private void RebuildIndexes()
                                             }
 
                                             // create relation
-                                            dbAccessor.EnqueForBulkExec(sourceWordId, synsetId, targetWordId, POSId, relationTypeId);
+                                            dbAccessor.EnqueForBulkExec(sourceWordId, synsetId, targetWordId, targetSynsetId, relationTypeId);
                                         }
                                     }
                                 }
