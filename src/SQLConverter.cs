@@ -955,7 +955,7 @@ private void RebuildIndexes()
 
             string line;
 			string[] splitResults;
-			string lemma, POSId, POSTag;
+			string lemma, POSId, categoryId;
 			object objectId = null;
             
             try
@@ -978,7 +978,7 @@ private void RebuildIndexes()
                     if (line.StartsWith("  ")) continue;
 
                     splitResults = line.Split(' ');
-                    if (InterpretSenseKey(splitResults[0], out lemma, out POSId, out POSTag))
+                    if (InterpretSenseKey(splitResults[0], out lemma, out POSId, out categoryId))
                     {
                         dbAccessor.ExecuteCachedCommand("GetWordId", ref objectId, lemma);
                         string wordId;
