@@ -269,7 +269,7 @@ private void RebuildIndexes()
 							int wordCount = 1;
 							// The word count is 1 plus one for each '_' or '-'. For example,
 							// "jack-in-the-box" gives 4.
-							wordCount += (byte)compoundWordRegex.Matches(strings[0]).Count;
+							wordCount += compoundWordRegex.Matches(strings[0]).Count;
 
 							dbAccessor.EnqueForBulkExec(strings[0], wordCount.ToString());
 						}
