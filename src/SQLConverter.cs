@@ -909,7 +909,7 @@ private void RebuildIndexes()
             {
                 // adjective satellites are stored in the adjective file
                 if (posId == 4)
-                    posId = 2;
+                    posId = adjFileIndex;
 
                 // open the appropriate data file
                 reader = new StreamReader(Path.Combine(wordNetPath, "data." + files[posId]));
