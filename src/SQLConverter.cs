@@ -306,10 +306,10 @@ private void RebuildIndexes()
         }
 
         /// <summary>
-        /// Returns the enum value POS to byte.
+        /// Returns the part of speech id of a WordNet synset type.
         /// </summary>
-        /// <param name="pos">Enum value of POS</param>
-        /// <returns>Byte literal of POS value.</returns>
+        /// <param name="pos">Synset type letter: n, v, a, r or s.</param>
+        /// <returns>Part of speech id.</returns>
         private byte GetPOSId(string pos)
         {
             // The digits match the WordNet synset type letters. Any other letter gives 0.
